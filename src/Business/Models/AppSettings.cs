@@ -1,0 +1,5 @@
+namespace LicenseUpdater.Business;
+
+public record AppSettings(string SelectedSiteFolder)
+{
+}

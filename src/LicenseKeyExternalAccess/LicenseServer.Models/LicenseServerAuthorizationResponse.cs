@@ -1,0 +1,3 @@
+namespace LicenseUpdater.Business.LicenseServer.Models;
+
+public record LicenseServerAuthorizationResponse(string SignedAuthorization);

@@ -1,0 +1,4 @@
+namespace LicenseUpdater.Business.LicenseServer.Models;
+
+public record LicenseServerAuthorizeSiteRequest(LicenseServerAuthorizeSite Site, string NewVersion, Guid RequestId,
+    DateTimeOffset RequestedAt);

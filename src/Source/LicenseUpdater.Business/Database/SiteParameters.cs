@@ -1,0 +1,3 @@
+namespace LicenseUpdater.Business.Database;
+
+public record SiteParameters(string LicenseKey, string SiteId, string UpgradeToken);
