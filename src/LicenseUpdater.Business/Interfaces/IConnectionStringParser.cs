@@ -1,0 +1,8 @@
+using ServiceLayer;
+
+namespace LicenseUpdater.Business.Interfaces;
+
+public interface IConnectionStringParser
+{
+    ServiceLayerResponse<string> ReadFromCoreWebConfig(string folderPath);
+}

@@ -1,0 +1,12 @@
+using ServiceLayer;
+
+namespace LicenseUpdater.Business.Interfaces;
+
+public interface ISiteSelector
+{
+    Task<string> SelectSite();
+
+    Task<ServiceLayerResponse<SiteSelectionResponse>> RetrieveConnectionString(string folderPath);
+
+    Task<ServiceLayerResponse<SiteDetails>> RetrieveSiteDetails(string connectionString);
+}

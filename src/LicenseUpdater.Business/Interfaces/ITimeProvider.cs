@@ -1,0 +1,6 @@
+namespace LicenseUpdater.Business.Interfaces;
+
+public interface ITimeProvider
+{
+    DateTimeOffset Now();
+}

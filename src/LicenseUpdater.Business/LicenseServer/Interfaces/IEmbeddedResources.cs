@@ -1,0 +1,6 @@
+namespace LicenseUpdater.Business.LicenseServer.Interfaces;
+
+public interface IEmbeddedResources
+{
+    string GetPublicKey();
+}
