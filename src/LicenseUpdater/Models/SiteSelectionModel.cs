@@ -14,7 +14,6 @@ namespace LicenseUpdater.Models
     using LicenseUpdater.Business.Interfaces;
     using LicenseUpdater.Helpers;
     using LicenseUpdater.Models.Messages;
-    using LicenseUpdater.Resources;
     using Ookii.Dialogs.Wpf;
     using ServiceLayer;
 
