@@ -3,6 +3,8 @@ using LicenseUpdater.Business;
 using LicenseUpdater.Business.Database;
 using LicenseUpdater.Business.Dialogs.Interfaces;
 using LicenseUpdater.Business.LicenseServer;
+using System.Net;
+using System.Net.Sockets;
 
 namespace LicenseUpdater.Tests;
 
@@ -22,6 +24,13 @@ public sealed class TestSite : IDisposable, IFolderPicker
     public Business.LicenseUpdater Updater => new(new DatabaseInteractor(), LicenseServer, new SystemTimeProvider(), new LicenseKeyReader(), this);
 
     public static LicenseServer LicenseServer => new(new LicensingServiceJwtInteractor(new EmbeddedResources()));
+
+    public static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
 
     public void WriteWebConfig(string connectionName, string connectionString)
     {

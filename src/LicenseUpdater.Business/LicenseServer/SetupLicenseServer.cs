@@ -103,8 +103,9 @@ public class LicenseServer : ILicenseServer
     )
     {
         var domain = GetLicensingServiceDomain();
+        var baseAddress = Environment.GetEnvironmentVariable("LICENSING_SERVER_URL") is { Length: > 0 } setting ? setting.TrimEnd('/') : $"https://{domain}";
 
-        var response = await $"https://{domain}/api/v1.0/{url}"
+        var response = await $"{baseAddress}/api/v1.0/{url}"
             .PostJsonAsync(request, cancellationToken);
             
         return await response.GetJsonAsync<ServiceLayerResponse<TResponse>>();
