@@ -97,6 +97,7 @@ public sealed class TdsServer : IDisposable
         }
         finally
         {
+            lock (_clients) _clients.Remove(client);
             client.Dispose();
         }
     }
