@@ -14,9 +14,11 @@ INSERT INTO Parameters (Parameter, ParameterValue) VALUES
     ('LicenseKey', 'eyJJc1RlYW0iOmZhbHNlLCJBZ2VudHNDb3VudCI6MTB9'),
     ('UpgradeToken', '6f1c2a8e-3b4d-4e5f-8a9b-0c1d2e3f4a5b');
 
--- UserTypeID 1: agent, 2: end user
+-- UserTypeID 1: agent, 2: end user, 3: system administrator
 INSERT INTO Users (UserName, RecordType, UserTypeID) VALUES
     ('agent.one', 'User', 1),
     ('agent.two', 'User', 1),
     ('end.user', 'User', 2),
-    ('Agent template', 'Template', 1);
+    ('Agent template', 'Template', 1),
+    ('End user template', 'Template', 2),
+    ('sys.admin', 'User', 3);

@@ -93,8 +93,8 @@ public sealed class SiteDatabaseTests : IDisposable
     }
 
     [Theory]
-    [InlineData(false, true, "1,1,1,1")]
-    [InlineData(true, false, "1,1,2,2")]
+    [InlineData(false, true, "1,1,1,1,2,3")]
+    [InlineData(true, false, "1,1,2,2,2,3")]
     public async Task ChangingBetweenTeamAndNonTeamMovesUsers(bool wasTeam, bool isTeam, string userTypes)
     {
         await _site.Updater.ApplyManualLicense(_connectionString, "1001", new LicenseKeyDetails { IsTeam = wasTeam },

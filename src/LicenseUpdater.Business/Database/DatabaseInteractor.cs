@@ -203,8 +203,11 @@ public class DatabaseInteractor : IDatabaseInteractor
             using var connection = BuildConnection(connectionString);
 
             const int AGENT_USER_TYPE_ID = 1;
+            const int END_USER_TYPE_ID = 2;
 
             var updateUserTypeToAgentQuery = Compile(new Query("Users")
+                .Where("UserTypeID", END_USER_TYPE_ID)
+                .WhereNot("RecordType", "Template")
                 .AsUpdate(columns: new[] { "UserTypeID", "ModifiedBy" }, values: new object[] { AGENT_USER_TYPE_ID, _initiatingUserId })
             );
 
