@@ -104,21 +104,26 @@ public class LicenseUpdater : ILicenseUpdater
     public Task<ServiceLayerResponse> ApplyManualLicense(string connectionString, string siteId, LicenseKeyDetails existingKey, LicenseKeyDetails newKeyDetails, string newKey, Guid upgradeToken, string signedResponse) 
         => UpdateLicense(connectionString, siteId, existingKey, newKeyDetails, newKey, upgradeToken, signedResponse);
 
-    private Task<ServiceLayerResponse> UpdateLicense(string connectionString, string siteId, LicenseKeyDetails existingKey, LicenseKeyDetails newKeyDetails, string newKey, Guid upgradeToken, string signedResponse)
+    private async Task<ServiceLayerResponse> UpdateLicense(string connectionString, string siteId, LicenseKeyDetails existingKey, LicenseKeyDetails newKeyDetails, string newKey, Guid upgradeToken, string signedResponse)
     {
-        UpdateUsers(newKeyDetails.IsTeam, existingKey.IsTeam, connectionString);
-        return _databaseInteractor.UpdateLicense(connectionString, siteId, newKey, upgradeToken.ToString(), signedResponse);
+        var usersResponse = await UpdateUsers(newKeyDetails.IsTeam, existingKey.IsTeam, connectionString);
+        if (usersResponse.HasErrors())
+        {
+            return usersResponse;
+        }
+        return await _databaseInteractor.UpdateLicense(connectionString, siteId, newKey, upgradeToken.ToString(), signedResponse);
     }
 
-    private void UpdateUsers(bool isNewLicenseProductivityModel, bool wasOldLicenseProductivityModel, string connectionString)
+    private Task<ServiceLayerResponse> UpdateUsers(bool isNewLicenseProductivityModel, bool wasOldLicenseProductivityModel, string connectionString)
     {
         if (isNewLicenseProductivityModel && !wasOldLicenseProductivityModel)
         {
-            _databaseInteractor.UpdateUserTypeIDForAllNonSysAdminUsersToAgentUserTypeID(connectionString);
+            return _databaseInteractor.UpdateUserTypeIDForAllNonSysAdminUsersToAgentUserTypeID(connectionString);
         }
         else if (!isNewLicenseProductivityModel && wasOldLicenseProductivityModel)
         {
-            _databaseInteractor.UpdateUserTypeIDForAllTemplatesToEndUserTypeID(connectionString);
+            return _databaseInteractor.UpdateUserTypeIDForAllTemplatesToEndUserTypeID(connectionString);
         }
+        return Task.FromResult(new ServiceLayerResponse());
     }
 }
