@@ -218,7 +218,7 @@ namespace LicenseUpdater.Models
             {
                 if (response.Data == null)
                 {
-                    Errors.Add(nameof(FolderPath), "Something went wrong");
+                    _customErrors[nameof(FolderPath)] = "Something went wrong";
                 }
             }
 
@@ -247,7 +247,7 @@ namespace LicenseUpdater.Models
             {
                 if (response.Data == null)
                 {
-                    Errors.Add(nameof(SiteId), "Something went wrong");
+                    _customErrors[nameof(SiteId)] = "Something went wrong";
                 }
             }
 
