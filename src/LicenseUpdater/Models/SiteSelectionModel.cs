@@ -2,6 +2,7 @@ namespace LicenseUpdater.Models
 {
     using System;
     using System.Collections.Generic;
+    using System.ComponentModel;
     using System.ComponentModel.DataAnnotations;
     using System.Diagnostics;
     using System.Linq;
@@ -88,7 +89,13 @@ namespace LicenseUpdater.Models
                                     Verb = "runas",
                                     UseShellExecute = true
                                 };
-                            Process.Start(info);
+                            try
+                            {
+                                Process.Start(info);
+                            }
+                            catch (Win32Exception ex) when (ex.NativeErrorCode == 1223) // ERROR_CANCELLED: the elevation was declined
+                            {
+                            }
                         }
                     }
                     ;
