@@ -273,7 +273,6 @@ namespace LicenseUpdater.Models
             return UpgradeDetails;
         }
         
-        private readonly Dictionary<string, string> Errors = new();
         private readonly Dictionary<string, string> _customErrors = new();
         
         private static void HandleErrors(
