@@ -5,7 +5,7 @@ namespace LicenseUpdater;
 
 public partial class MainWindow : Window
 {
-    public const string Instructions1Link = "https://licensing.example/instructions";
+    public const string InstructionsLink = "https://licensing.example/instructions";
 
     public MainWindow()
     {

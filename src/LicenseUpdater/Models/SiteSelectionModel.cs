@@ -119,13 +119,13 @@ namespace LicenseUpdater.Models
         [RelayCommand]
         public void CopyInstructions()
         {
-            Clipboard.SetText(MainWindow.Instructions1Link);
+            Clipboard.SetText(MainWindow.InstructionsLink);
         }
 
         [RelayCommand]
         public void OpenInstructions()
         {
-            Process.Start(new ProcessStartInfo(MainWindow.Instructions1Link) {UseShellExecute = true, Verb = "open"});
+            Process.Start(new ProcessStartInfo(MainWindow.InstructionsLink) {UseShellExecute = true, Verb = "open"});
         }
 
         [RelayCommand]
