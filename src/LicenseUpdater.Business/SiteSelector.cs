@@ -30,7 +30,6 @@ public class SiteSelector : ISiteSelector
 
     public async Task<ServiceLayerResponse<SiteSelectionResponse>> RetrieveConnectionString(string folderPath)
     {
-        await Task.CompletedTask;
         var response = new ServiceLayerResponse<SiteSelectionResponse>();
         var connectionResult = _connectionStringParser.ReadFromCoreWebConfig(folderPath);
         if (connectionResult.HasErrors())

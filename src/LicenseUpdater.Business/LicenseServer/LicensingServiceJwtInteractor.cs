@@ -56,7 +56,7 @@ public class LicensingServiceJwtInteractor : ILicensingServiceJwtInteractor
     {
         var rsa = RSA.Create();
         var keyBytes = Convert.FromBase64String(publicKey);
-        rsa.ImportRSAPublicKey(new ReadOnlySpan<byte>(keyBytes), out _);
+        rsa.ImportRSAPublicKey(keyBytes, out _);
         return new RS256Algorithm(rsa);
     }
 }
