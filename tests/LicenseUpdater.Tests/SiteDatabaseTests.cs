@@ -5,7 +5,7 @@ using SqlServer;
 
 namespace LicenseUpdater.Tests;
 
-/// <summary>The jobs that read or write the site's database, against the SQL Server stand-in.</summary>
+/// <summary>Choosing a site and applying a licence, which read or write the site's database, against the SQL Server stand-in.</summary>
 public sealed class SiteDatabaseTests : IDisposable
 {
     private readonly TestSite _site = new();

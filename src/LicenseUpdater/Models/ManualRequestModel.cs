@@ -64,7 +64,7 @@ namespace LicenseUpdater.Models
                     var response = await _licenseUpdater.ParseManualResponse(ConnectionString, id);
 
                     if (!response.MessageErrors(Messenger, nameof(SiteId)) && response.Data == null)
-                        Messenger.Send(new AddErrorsMessage("SiteVersion", new[] { "Something went wrong" }));
+                        Messenger.Send(new AddErrorsMessage(nameof(SiteVersion), new[] { "Something went wrong" }));
 
                     if (response is { Data: { } } && response.Data.LicenseDetails is { } newDetails)
                     {
