@@ -22,6 +22,8 @@ public class DatabaseInteractor : IDatabaseInteractor
     /// </summary>
     private const string _initiatingUserId = "";
 
+    private const int END_USER_TYPE_ID = 2;
+
     /// <summary>
     /// Construct the connection string with some removals and open the connection.
     /// The removals and opening are done because this seems to be much faster than opening a connection with Dapper.
@@ -203,7 +205,6 @@ public class DatabaseInteractor : IDatabaseInteractor
             using var connection = BuildConnection(connectionString);
 
             const int AGENT_USER_TYPE_ID = 1;
-            const int END_USER_TYPE_ID = 2;
 
             var updateUserTypeToAgentQuery = Compile(new Query("Users")
                 .Where("UserTypeID", END_USER_TYPE_ID)
@@ -226,8 +227,6 @@ public class DatabaseInteractor : IDatabaseInteractor
         try
         {
             using var connection = BuildConnection(connectionString);
-
-            const int END_USER_TYPE_ID = 2;
 
             var updateTemplateUserTypeQuery = Compile(new Query("Users")
                 .Where("RecordType", "Template")
